@@ -1,0 +1,166 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Collections.Generic;
+using System.IO;
+
+using System.Security.Cryptography.X509Certificates;
+
+
+namespace Com.Apple.iPCU.ManagedMobileDevice
+{
+#region class CFConverter
+	
+	public partial class CFConverter
+	{
+	
+		public static object ManagedDictionaryFromString( string inString )
+		{
+			UTF8Encoding encoder = null;
+			byte [] data = null;
+			
+			if( inString == null)
+				return null;	
+			
+			encoder = new System.Text.UTF8Encoding();
+			data = encoder.GetBytes( inString );		
+			return ManagedDictionaryFromBytes( data );
+		}
+	
+		public static unsafe object ManagedDictionaryFromURI( Uri inUri )
+		{
+			int numberOfBytesRead = 0;
+			int blockSize = 0;
+			FileStream fs = null;
+			byte * buf;
+			byte[] rawBytes = null;
+			void * cf;
+
+			FileInfo file = new FileInfo( inUri.GetComponents( UriComponents.Path, UriFormat.SafeUnescaped ) );
+			if( file.Exists == false )
+				return null;
+
+			fs = new FileStream( file.FullName, FileMode.Open, FileAccess.Read );
+			__CFData * data = Module1.CFDataCreateMutable( 0, (int)fs.Length );
+			blockSize = 1024 * 4;
+			rawBytes = new byte[blockSize];
+
+			buf = (byte*)Module1.@new( (uint)blockSize );
+
+			numberOfBytesRead = 0;
+			for (;;)
+			{
+			    numberOfBytesRead = fs.Read( rawBytes, 0, blockSize );
+				if( numberOfBytesRead <= 0 )
+					break;
+
+				IntPtr pin = (IntPtr)buf;
+
+				Marshal.Copy(rawBytes, 0, pin, numberOfBytesRead );		    
+				Module1.CFDataAppendBytes( data, buf, numberOfBytesRead );
+			}
+
+			fs.Close();
+			Module1.delete( buf );
+			
+			cf = Module1.CFPropertyListCreateFromXMLData( 
+								/*inAllocator*/ 0,
+								/*inXMLData*/ data,
+								/*inOption*/ 0u,
+								/*outErrorString*/ 0 );
+			
+			Module1.CFRelease( data );
+
+			object ret = ManagedTypeFromCFType( cf );
+			if( cf != null )
+				Module1.CFRelease( cf );
+
+			return ret;
+		}
+		
+		public static unsafe object ManagedArrayFromCFArray( __CFArray * sourceArray )
+		{
+			int i = 0;
+			int count = 0;
+			object [] mgdArray = null;
+			
+
+			if( sourceArray == null )
+				return null;
+			
+			count = Module1.CFArrayGetCount( sourceArray );
+			if( count ==  0 )
+				return null;
+			
+			if( count < 1 )
+				return null;
+
+			mgdArray = new object [count];
+
+			void ** array = (void**)Module1.malloc( (uint)(count * 4) );
+
+			CFRange range = Module1.fw( 0, count );
+			Module1.CFArrayGetValues( sourceArray, range, array );
+
+
+	     void * t;
+	     for ( i = 0; i < count; i++ )
+	      {
+	        t = array[i];
+			mgdArray[i] = ManagedTypeFromCFType( t );
+	      }
+
+			Module1.free( array );
+
+			return mgdArray;
+		}
+
+		public static unsafe object ManagedDictionaryFromCFDictionary( __CFDictionary * sourceDict )
+		{
+			int i = 0;
+			int count = 0;
+			Dictionary<   object, object   > managedDictionary = null;
+			
+			if( sourceDict == null )
+				return null;
+			
+			managedDictionary = new Dictionary<object, object>();
+			
+			count = Module1.CFDictionaryGetCount( sourceDict );
+			
+			if( count ==  0 )
+				return managedDictionary;
+			
+			if( count < 1 )
+				return managedDictionary;
+
+
+			void** keys;
+			void** values;
+			keys = ( void** )Module1.malloc( (uint)( count * 4 ) );
+			values = ( void** )Module1.malloc( (uint)( count * 4 ) );
+
+			Module1.CFDictionaryGetKeysAndValues(sourceDict, keys, values);
+
+	     void * k;
+	     void * v;
+	     
+	     for( i = 0; i < count; i++ )
+	      {
+	        k = keys[i];
+	        v = values[i];
+	        
+	        managedDictionary.Add( ManagedTypeFromCFType( k ), ManagedTypeFromCFType( v ));
+	      }
+
+			Module1.free( keys );
+			Module1.free( values );	
+
+			return managedDictionary;
+		}
+
+	}
+
+#endregion
+
+}
