@@ -26,6 +26,24 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 			data = encoder.GetBytes( inString );		
 			return ManagedDictionaryFromBytes( data );
 		}
+
+		public static unsafe object ManagedDictionaryFromBytes( byte [] inBytes )
+		{
+			void * cf;
+			__CFData * data = Module1.CFDataCreateMutable( 0, inBytes.Length );
+
+			fixed( byte * bytes = inBytes )
+				Module1.CFDataAppendBytes( data, bytes, inBytes.Length );
+
+			cf = Module1.CFPropertyListCreateFromXMLData( 0, data, 0u, 0 );
+			Module1.CFRelease( data );
+
+			object ret = ManagedTypeFromCFType( cf );
+			if( cf != null )
+				Module1.CFRelease( cf );
+
+			return ret;
+		}
 	
 		public static unsafe object ManagedDictionaryFromURI( Uri inUri )
 		{
@@ -36,7 +54,7 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 			byte[] rawBytes = null;
 			void * cf;
 
-			FileInfo file = new FileInfo( inUri.GetComponents( UriComponents.Path, UriFormat.SafeUnescaped ) );
+			FileInfo file = new FileInfo( inUri.LocalPath );
 			if( file.Exists == false )
 				return null;
 
@@ -97,7 +115,7 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 
 			mgdArray = new object [count];
 
-			void ** array = (void**)Module1.malloc( (uint)(count * 4) );
+			void ** array = (void**)Module1.malloc( (uint)(count * sizeof( void * )) );
 
 			CFRange range = Module1.fw( 0, count );
 			Module1.CFArrayGetValues( sourceArray, range, array );
@@ -137,8 +155,8 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 
 			void** keys;
 			void** values;
-			keys = ( void** )Module1.malloc( (uint)( count * 4 ) );
-			values = ( void** )Module1.malloc( (uint)( count * 4 ) );
+			keys = ( void** )Module1.malloc( (uint)( count * sizeof( void * ) ) );
+			values = ( void** )Module1.malloc( (uint)( count * sizeof( void * ) ) );
 
 			Module1.CFDictionaryGetKeysAndValues(sourceDict, keys, values);
 
@@ -157,6 +175,47 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 			Module1.free( values );	
 
 			return managedDictionary;
+		}
+
+		public static unsafe object ManagedTypeFromCFType( void * cf )
+		{
+			long integer = 0;
+			double real = 0;
+
+			if( cf == null )
+				return null;
+
+			int type = Module1.CFGetTypeID( cf );
+			if( type == Module1.CFDictionaryGetTypeID() )
+				return ManagedDictionaryFromCFDictionary( (__CFDictionary *)cf );
+			if( type == Module1.CFArrayGetTypeID() )
+				return ManagedArrayFromCFArray( (__CFArray *)cf );
+			if( type == Module1.CFBooleanGetTypeID() )
+				return Module1.CFBooleanGetValue( cf );
+			if( type == Module1.CFNumberGetTypeID() )
+			{
+				if( Module1.CFNumberGetValue( cf, 4, &integer ) )
+					return integer;
+				Module1.CFNumberGetValue( cf, 6, &real );
+				return real;
+			}
+			if( type == Module1.CFStringGetTypeID() )
+			{
+				int length = Module1.CFStringGetLength( cf );
+				char [] chars = new char [length];
+				fixed( char * buf = chars )
+					Module1.CFStringGetCharacters( cf, Module1.fw( 0, length ), buf );
+				return new string( chars );
+			}
+			if( type == Module1.CFDataGetTypeID() )
+			{
+				int length = Module1.CFDataGetLength( cf );
+				byte [] bytes = new byte [length];
+				fixed( byte * buf = bytes )
+					Module1.CFDataGetBytes( cf, Module1.fw( 0, length ), buf );
+				return bytes;
+			}
+			return null;
 		}
 
 	}
