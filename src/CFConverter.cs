@@ -4,7 +4,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.IO;
 
-using System.Security.Cryptography.X509Certificates;
 
 
 namespace Com.Apple.iPCU.ManagedMobileDevice
