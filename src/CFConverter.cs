@@ -116,7 +116,7 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 
 			void ** array = (void**)Module1.malloc( (uint)(count * sizeof( void * )) );
 
-			CFRange range = Module1.fw( 0, count );
+			CFRange range = Module1.CFRangeMake( 0, count );
 			Module1.CFArrayGetValues( sourceArray, range, array );
 
 
@@ -203,7 +203,7 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 				int length = Module1.CFStringGetLength( cf );
 				char [] chars = new char [length];
 				fixed( char * buf = chars )
-					Module1.CFStringGetCharacters( cf, Module1.fw( 0, length ), buf );
+					Module1.CFStringGetCharacters( cf, Module1.CFRangeMake( 0, length ), buf );
 				return new string( chars );
 			}
 			if( type == Module1.CFDataGetTypeID() )
@@ -211,7 +211,7 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 				int length = Module1.CFDataGetLength( cf );
 				byte [] bytes = new byte [length];
 				fixed( byte * buf = bytes )
-					Module1.CFDataGetBytes( cf, Module1.fw( 0, length ), buf );
+					Module1.CFDataGetBytes( cf, Module1.CFRangeMake( 0, length ), buf );
 				return bytes;
 			}
 			return null;

@@ -22,7 +22,7 @@ public static unsafe class Module1
 	public static void free(void* p) => NativeMemory.Free(p);
 	public static void* @new(uint size) => malloc(size);
 	public static void delete(void* p) => free(p);
-	public static CFRange fw(int location, int length) => new() { location = location, length = length };
+	public static CFRange CFRangeMake(int location, int length) => new() { location = location, length = length };
 
 	public static __CFData* CFDataCreateMutable(int allocator, int capacity) => (__CFData*)Put(new MemoryStream());
 	public static void CFDataAppendBytes(__CFData* data, byte* bytes, int length) => ((MemoryStream)Get(data)).Write(new(bytes, length));
