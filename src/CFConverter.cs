@@ -15,15 +15,10 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 	
 		public static object ManagedDictionaryFromString( string inString )
 		{
-			UTF8Encoding encoder = null;
-			byte [] data = null;
-			
 			if( inString == null)
 				return null;	
 			
-			encoder = new System.Text.UTF8Encoding();
-			data = encoder.GetBytes( inString );		
-			return ManagedDictionaryFromBytes( data );
+			return ManagedDictionaryFromBytes( Encoding.UTF8.GetBytes( inString ) );
 		}
 
 		public static unsafe object ManagedDictionaryFromBytes( byte [] inBytes )
@@ -71,9 +66,7 @@ namespace Com.Apple.iPCU.ManagedMobileDevice
 				if( numberOfBytesRead <= 0 )
 					break;
 
-				IntPtr pin = (IntPtr)buf;
-
-				Marshal.Copy(rawBytes, 0, pin, numberOfBytesRead );		    
+				Marshal.Copy(rawBytes, 0, (IntPtr)buf, numberOfBytesRead );		    
 				Module1.CFDataAppendBytes( data, buf, numberOfBytesRead );
 			}
 
